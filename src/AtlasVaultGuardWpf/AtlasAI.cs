@@ -27,7 +27,7 @@ namespace AtlasVaultGuardWpf
 
         public static void SetLicense(string key) { _licKey = key ?? ""; }
 
-        public static AtlasAiResult Ask(string licKey, string message, string appContext)
+        public static AiChatReply Ask(string licKey, string message, string appContext)
         {
             string ctx = appContext ?? "";
             string global = CrossAppSummary();
