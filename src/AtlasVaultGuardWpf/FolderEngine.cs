@@ -123,11 +123,14 @@ namespace AtlasVaultGuardWpf
                             meta.FileMap[enc] = f.Substring(lockedPath.Length + 1);
                             File.Delete(f);
                         }
+                        else throw new IOException("cannot encrypt " + f.Substring(lockedPath.Length + 1));
                     }
                 }
                 catch (Exception ex)
                 {
-                    try { MoveDir(lockedPath, folderPath); } catch { }
+                    // Decrypt what is already encrypted and move the folder back; if that fails, keep its metadata to unlock it later
+                    string undoError;
+                    if (!DoUnlock(meta, pw, out undoError)) try { SaveMeta(meta); } catch { }
                     error = "Encryption failed: " + ex.Message;
                     return false;
                 }
@@ -183,7 +186,7 @@ namespace AtlasVaultGuardWpf
 
             if (meta.Mode == "Maximum" && pw != null)
             {
-                if (meta.FileMap == null || meta.FileMap.Count == 0) { error = "File map missing"; return false; }
+                if (meta.FileMap == null) { error = "File map missing"; return false; }
                 try
                 {
                     foreach (var kv in meta.FileMap)

@@ -25,12 +25,12 @@ namespace AtlasVaultGuardWpf
                 {
                     aes.KeySize = 256; aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
                     aes.Key = key; aes.GenerateIV();
+                    byte[] data = File.ReadAllBytes(src);
                     using (var fout = new FileStream(dst, FileMode.Create, FileAccess.Write))
                     using (var cs = new CryptoStream(fout, aes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
                         fout.Write(salt, 0, 16);
                         fout.Write(aes.IV, 0, 16);
-                        byte[] data = File.ReadAllBytes(src);
                         cs.Write(data, 0, data.Length);
                     }
                 }

@@ -65,6 +65,11 @@ namespace AtlasVaultGuardWpf.Tests
             Assert.Equal("alpha secret", File.ReadAllText(Path.Combine(path, "a.txt")));
             Assert.Equal("beta secret", File.ReadAllText(Path.Combine(path, "sub", "b.txt")));
             Assert.Equal(2, Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length);
+
+            string empty = Path.Combine(_dir, "empty", "sub");
+            Directory.CreateDirectory(empty);
+            Assert.True(FolderEngine.Unlock(Lock(Path.GetDirectoryName(empty), "Maximum", "pw2", FolderEngine.GenRecoveryKey()), "pw2", out error), error);
+            Assert.True(Directory.Exists(empty));
         }
 
         [Fact]
@@ -108,6 +113,20 @@ namespace AtlasVaultGuardWpf.Tests
             string beside = Directory.GetDirectories(_dir, "taken_restored_*").Single();
             Assert.Matches(@"_restored_\d{6}$", beside);
             Assert.True(File.Exists(Path.Combine(beside, "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void MaximumLockThatCannotEncryptEveryFileGivesTheFolderBackPlain()
+        {
+            // sub/b.txt is held open by another program; a.txt, found first, is already encrypted by then.
+            string path = MakeFolder("held"), error, id;
+            using (new FileStream(Path.Combine(path, "sub", "b.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.False(FolderEngine.Lock(path, "docs", "Maximum", "pw6", FolderEngine.GenRecoveryKey(), out error, out id));
+            Assert.StartsWith("Encryption failed: ", error);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(path, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("alpha secret", File.ReadAllText(Path.Combine(path, "a.txt")));
+            Assert.Equal("beta secret", File.ReadAllText(Path.Combine(path, "sub", "b.txt")));
+            Assert.DoesNotContain(FolderEngine.LoadAll(), f => f.OriginalPath == path);
         }
 
         [Fact]
