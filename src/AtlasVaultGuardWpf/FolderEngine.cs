@@ -84,11 +84,11 @@ namespace AtlasVaultGuardWpf
             // Hash password and recovery key
             byte[] pwSalt = GenB(16);
             byte[] pwHash;
-            using (var pb = new Rfc2898DeriveBytes(pw, pwSalt, 1000)) pwHash = pb.GetBytes(32);
+            using (var pb = new Rfc2898DeriveBytes(pw, pwSalt, VaultCrypto.Iter)) pwHash = pb.GetBytes(32);
 
             byte[] rSalt = GenB(16);
             byte[] rHash;
-            using (var pb = new Rfc2898DeriveBytes(recoveryKey, rSalt, 1000)) rHash = pb.GetBytes(32);
+            using (var pb = new Rfc2898DeriveBytes(recoveryKey, rSalt, VaultCrypto.Iter)) rHash = pb.GetBytes(32);
 
             var meta = new FolderMeta
             {
@@ -150,7 +150,7 @@ namespace AtlasVaultGuardWpf
             if (m == null) { error = "Metadata not found"; return false; }
 
             byte[] h;
-            using (var pb = new Rfc2898DeriveBytes(pw, UnHex(m.PasswordSalt), 1000)) h = pb.GetBytes(32);
+            using (var pb = new Rfc2898DeriveBytes(pw, UnHex(m.PasswordSalt), VaultCrypto.Iter)) h = pb.GetBytes(32);
             if (!h.SequenceEqual(UnHex(m.PasswordHash))) { error = "Wrong password"; return false; }
 
             return DoUnlock(m, pw, out error);
@@ -165,7 +165,7 @@ namespace AtlasVaultGuardWpf
             if (m == null) { error = "Metadata not found"; return false; }
 
             byte[] h;
-            using (var pb = new Rfc2898DeriveBytes(recoveryKey, UnHex(m.RecoveryKeySalt), 1000)) h = pb.GetBytes(32);
+            using (var pb = new Rfc2898DeriveBytes(recoveryKey, UnHex(m.RecoveryKeySalt), VaultCrypto.Iter)) h = pb.GetBytes(32);
             if (!h.SequenceEqual(UnHex(m.RecoveryKeyHash))) { error = "Invalid Recovery Key"; return false; }
 
             // Recovery key cannot decrypt Maximum mode (needs original password for AES key derivation)

@@ -10,7 +10,7 @@ namespace AtlasVaultGuardWpf
     /// </summary>
     public static class VaultCrypto
     {
-        private const int Iter = 1000;
+        internal const int Iter = 1000;
 
         public static bool Encrypt(string src, string dst, string pw)
         {
